@@ -347,6 +347,9 @@ namespace Nrd545
                 try { StopJobs(); }
                 finally { try { radio.Dispose(); } catch { } }
             };
+            // The popup editor is no child of the window, so it is disposed with it here. Left to
+            // the finalizer, Mono disposes its controls off the UI thread and crashes.
+            Disposed += delegate { editor.Dispose(); };
         }
 
         static void SetupChoice(ComboBox box, string[] values)
@@ -830,7 +833,7 @@ namespace Nrd545
             panel.Controls.Add(ok);
             ToolStripControlHost host = new ToolStripControlHost(panel) { AutoSize = true, Margin = Padding.Empty };
             editor.Items.Add(host);
-            editor.Show(this, PointToClient(Cursor.Position));
+            editor.Show(this, PointToClient(System.Windows.Forms.Cursor.Position));
             values.Focus();
         }
 
