@@ -145,6 +145,8 @@ namespace Nrd545
             int steps = (int)(key.FollowPointer ? Math.Round(turn / key.DegreesPerStep) : turn / key.DegreesPerStep);
             if (steps == 0) return;
             if (!key.FollowPointer) dragAngle += steps * key.DegreesPerStep;
+            // Not every Rotate marks the turn itself (BWC), and a turned knob is not clicked.
+            key.Turned = true;
             key.Rotate(steps);
         }
 

@@ -73,9 +73,7 @@ namespace Nrd545
                 FrontPanel front = Ui.Front(window);
                 // AF GAIN starts at 80, its pointer near 220°. Held at 300°, clockwise of the
                 // pointer, it rises until the pointer reaches the mouse.
-                Ui.Mouse(front, "MouseDown", Ui.On(front, "AF GAIN", 300, 0.8));
-                Ui.Pump(700);
-                Ui.Mouse(front, "MouseUp", Ui.On(front, "AF GAIN", 300, 0.8));
+                Ui.Hold(front, "AF GAIN", 300, 700);
                 Assert.InRange(Volume(window), 148, 160);
                 Assert.False(Ui.Private<ToolStripDropDown>(window, "editor").Visible);
                 // The main dial tunes a step for every 10° dragged round its rim.
@@ -88,6 +86,12 @@ namespace Nrd545
                 Ui.Click(front, "BWC");
                 Assert.Equal("BWC  2400 Hz", Ui.Status(window));
                 Assert.Equal(2400, front.BandwidthHz);
+                // Held clockwise, BWC widens, and the release after the turn is no click.
+                Ui.Private<ToolStripDropDown>(window, "editor").Close();
+                Ui.Hold(front, "AGC T / BWC", 330, 300);
+                Assert.Equal("BWC  " + front.BandwidthHz + " Hz", Ui.Status(window));
+                Assert.True(front.BandwidthHz > 2400);
+                Assert.False(Ui.Private<ToolStripDropDown>(window, "editor").Visible);
                 Ui.Click(front, "FM/WFM");
                 Ui.Click(front, "BWC");
                 Assert.Equal("BWC is fixed in FM. Select AM, USB, LSB, CW or RTTY to adjust it.", Ui.Status(window));
@@ -101,13 +105,9 @@ namespace Nrd545
             {
                 FrontPanel front = Ui.Front(window);
                 // Either half of the gap at the bottom holds the pointer at its own end.
-                Ui.Mouse(front, "MouseDown", Ui.On(front, "AF GAIN", 100, 0.8));
-                Ui.Pump(1000);
-                Ui.Mouse(front, "MouseUp", Ui.On(front, "AF GAIN", 100, 0.8));
+                Ui.Hold(front, "AF GAIN", 100, 1000);
                 Assert.Equal(0, Volume(window));
-                Ui.Mouse(front, "MouseDown", Ui.On(front, "AF GAIN", 80, 0.8));
-                Ui.Pump(1800);
-                Ui.Mouse(front, "MouseUp", Ui.On(front, "AF GAIN", 80, 0.8));
+                Ui.Hold(front, "AF GAIN", 80, 1800);
                 Assert.Equal(255, Volume(window));
                 Ui.Mouse(front, "MouseDown", Ui.On(front, "AF GAIN", 200, 0.8));
                 front.CancelTurn();

@@ -107,6 +107,16 @@ namespace Nrd545
             return point[0];
         }
 
+        /// <summary>
+        /// Holds the left button on a knob at the given angle, near its rim.
+        /// </summary>
+        public static void Hold(FrontPanel front, string name, double degrees, int milliseconds)
+        {
+            Mouse(front, "MouseDown", On(front, name, degrees, 0.8));
+            Pump(milliseconds);
+            Mouse(front, "MouseUp", On(front, name, degrees, 0.8));
+        }
+
         public static void Click(FrontPanel front, string name)
         {
             Mouse(front, "MouseDown", On(front, name));

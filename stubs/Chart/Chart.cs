@@ -112,7 +112,7 @@ namespace System.Windows.Forms.DataVisualization.Charting
 
     public class Chart : Control
     {
-        const int LeftMargin = 64, RightMargin = 20, TopMargin = 12, BottomMargin = 48;
+        const int LeftMargin = 72, RightMargin = 20, TopMargin = 12, BottomMargin = 48;
 
         public ChartAreaCollection ChartAreas { get; }
         public SeriesCollection Series { get; }
@@ -195,7 +195,7 @@ namespace System.Windows.Forms.DataVisualization.Charting
                 graphics.DrawLine(Pens.Gainsboro, x, area.Top, x, area.Bottom);
                 graphics.DrawLine(Pens.Gainsboro, area.Left, y, area.Right, y);
                 graphics.DrawString((xMin + (xMax - xMin) * i / 4).ToString("0.###"), Font, Brushes.Black, x - 20, area.Bottom + 3);
-                graphics.DrawString((yMin + (yMax - yMin) * i / 4).ToString("0.#"), Font, Brushes.Black, 4, y - 7);
+                graphics.DrawString((yMin + (yMax - yMin) * i / 4).ToString("0.#"), Font, Brushes.Black, area.Left - 2, y - 7, new StringFormat { Alignment = StringAlignment.Far });
             }
             graphics.DrawString(chartArea.AxisX.Title, Font, Brushes.Black, area.Left + area.Width / 2 - 50, area.Bottom + 22);
             GraphicsState state = graphics.Save();
