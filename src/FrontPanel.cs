@@ -205,6 +205,12 @@ namespace Nrd545
                     if (key.SyncPointer != null) key.SyncPointer();
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing) hold.Dispose();
+            base.Dispose(disposing);
+        }
+
         protected override void OnPaint(PaintEventArgs e)
         {
             base.OnPaint(e);

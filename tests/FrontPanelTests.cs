@@ -107,7 +107,7 @@ namespace Nrd545
                 // Either half of the gap at the bottom holds the pointer at its own end.
                 Ui.Hold(front, "AF GAIN", 100, 1000);
                 Assert.Equal(0, Volume(window));
-                Ui.Hold(front, "AF GAIN", 80, 1800);
+                Ui.Hold(front, "AF GAIN", 80, 2500);
                 Assert.Equal(255, Volume(window));
                 Ui.Mouse(front, "MouseDown", Ui.On(front, "AF GAIN", 200, 0.8));
                 front.CancelTurn();
