@@ -102,21 +102,25 @@ namespace Nrd545
             return null;
         }
 
+        static PointF Centre(Rectangle box) { return new PointF(box.Left + box.Width / 2f, box.Top + box.Height / 2f); }
+
         /// <summary>
         /// Degrees clockwise from 3 o'clock, 0 to 360.
         /// </summary>
         static double AngleAt(PanelKey key, PointF point)
         {
-            double angle = Math.Atan2(point.Y - (key.Box.Top + key.Box.Height / 2.0), point.X - (key.Box.Left + key.Box.Width / 2.0)) * 180 / Math.PI;
+            PointF centre = Centre(key.Box);
+            double angle = Math.Atan2(point.Y - centre.Y, point.X - centre.X) * 180 / Math.PI;
             return angle < 0 ? angle + 360 : angle;
         }
 
         /// <summary>
-        /// The inner third of a knob is for clicks and never turns it.
+        /// The inner third of a knob's radius is for clicks and never turns it.
         /// </summary>
         static bool OnCenter(PanelKey key, PointF point)
         {
-            double dx = point.X - (key.Box.Left + key.Box.Width / 2.0), dy = point.Y - (key.Box.Top + key.Box.Height / 2.0);
+            PointF centre = Centre(key.Box);
+            double dx = point.X - centre.X, dy = point.Y - centre.Y;
             return Math.Sqrt(dx * dx + dy * dy) < Math.Min(key.Box.Width, key.Box.Height) / 6.0;
         }
 
@@ -220,7 +224,7 @@ namespace Nrd545
             DrawReadout(graphics);
             using (Font font = new Font(Font.FontFamily, 6f))
             using (Pen outline = new Pen(Color.Yellow) { DashStyle = DashStyle.Dash })
-            using (StringFormat centre = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
+            using (StringFormat middle = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
                 foreach (PanelKey key in KeysOnPanel)
                 {
                     Rectangle box = key.Box;
@@ -229,13 +233,14 @@ namespace Nrd545
                     {
                         graphics.FillEllipse(Brushes.DimGray, box);
                         graphics.DrawEllipse(Pens.Silver, box);
-                        float x = box.Left + box.Width / 2f, y = box.Top + box.Height / 2f, r = Math.Min(box.Width, box.Height) * 0.42f;
+                        PointF centre = Centre(box);
+                        float r = Math.Min(box.Width, box.Height) * 0.42f;
                         double angle = key.Angle * Math.PI / 180;
-                        graphics.DrawLine(Pens.White, x, y, x + r * (float)Math.Cos(angle), y + r * (float)Math.Sin(angle));
+                        graphics.DrawLine(Pens.White, centre.X, centre.Y, centre.X + r * (float)Math.Cos(angle), centre.Y + r * (float)Math.Sin(angle));
                     }
                     else graphics.FillRectangle(Brushes.Gray, box);
                     // A name that does not fit its key, and every knob's name, goes under it.
-                    if (key.Rotate == null && size.Width <= box.Width + 2) graphics.DrawString(key.Name, font, Brushes.White, box, centre);
+                    if (key.Rotate == null && size.Width <= box.Width + 2) graphics.DrawString(key.Name, font, Brushes.White, box, middle);
                     else graphics.DrawString(key.Name, font, Brushes.Gainsboro, box.Left + box.Width / 2f - size.Width / 2, box.Bottom);
                     if (ShowKeys) graphics.DrawRectangle(outline, box);
                 }
