@@ -28,11 +28,16 @@ namespace Nrd545 {
             this.jst = jst;
             vfos = jst ? new[] { "1130007050000000", "1120014200000001" } : new[] { "0040001008000050" };
             foreach (string pair in (jst ? "N0 R0 X0 P+0000 Q0 O0 U0635 U1901 U2401" : "AA0 BB0 CC0 DD0 EE0 FF128 GG+0000 HH200 JJ080 KK128 LL000 N0 P+000 PP0 T1").Split(' '))
-                settings[Regex.Match(pair, @"^U\d\d|^[A-Z]+").Value] = Regex.Replace(pair, @"^U\d\d|^[A-Z]+", "");
+                settings[Key(pair)] = pair.Substring(Key(pair).Length);
             for (int u = 1; jst && u <= 26; u++) if (!settings.ContainsKey("U" + u.ToString("D2"))) settings["U" + u.ToString("D2")] = "0";
         }
 
         public string Status { get { return vfos[active]; } }
+
+        /// <summary>
+        /// A command's key: its leading letters, or "U" and two digits for a user setting.
+        /// </summary>
+        static string Key(string command) { return Regex.Match(command, @"^U\d\d|^[A-Z]+").Value; }
 
         /// <summary>
         /// The JST-245 sends 12 characters: the "00" pairs of the frequency and AGC fields are
@@ -60,7 +65,7 @@ namespace Nrd545 {
         /// Returns the answer to one command, or null where the radio stays silent.
         /// </summary>
         public string Answer(string command) {
-            string key = Regex.Match(command, @"^U\d\d|^[A-Z]+").Value, rest = command.Substring(key.Length);
+            string key = Key(command), rest = command.Substring(key.Length);
             switch (key) {
                 case "H": if (rest == "") return "H" + (remote ? 1 : 0); remote = rest == "1"; return null;
                 case "I": if (rest == "") return "I" + Body(Status); settings[key] = rest; return null;
