@@ -76,7 +76,12 @@ namespace Nrd545
 
         static NumericUpDown Number(int min, int max, int value)
         {
-            return new NumericUpDown { Minimum = min, Maximum = max, Value = value, ThousandsSeparator = true, Width = 140 };
+            NumericUpDown box = new NumericUpDown { Minimum = min, Maximum = max, Value = value, ThousandsSeparator = true, Width = 140 };
+            // A key is the user's edit. Mono leaves ChangingText set when a re-format keeps the
+            // text as it was, and would take the key's change for its own and never parse it.
+            System.Reflection.PropertyInfo changing = typeof(UpDownBase).GetProperty("ChangingText", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            box.KeyDown += delegate { changing.SetValue(box, false); };
+            return box;
         }
 
         static FlowLayoutPanel Row(Control parent)
@@ -831,6 +836,10 @@ namespace Nrd545
             Button ok = new Button { Text = "Apply", AutoSize = true };
             ok.Click += delegate { editor.Close(); Run(apply); };
             panel.Controls.Add(ok);
+            // The panel is measured in the popup's font and sized to fit before it is shown. Mono
+            // neither grows it when it is hosted nor measures the title again, and wraps it.
+            panel.Font = editor.Font;
+            panel.Size = panel.PreferredSize;
             ToolStripControlHost host = new ToolStripControlHost(panel) { AutoSize = true, Margin = Padding.Empty };
             editor.Items.Add(host);
             editor.Show(this, PointToClient(System.Windows.Forms.Cursor.Position));

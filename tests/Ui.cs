@@ -62,6 +62,16 @@ namespace Nrd545
             Pump();
         }
 
+        /// <summary>
+        /// Types one key over all the text of a number box: the key goes down, then the text is
+        /// the key's.
+        /// </summary>
+        public static void Type(NumericUpDown box, char key)
+        {
+            Raise(box, "KeyDown", new KeyEventArgs((Keys)key));
+            All(box).OfType<TextBox>().Single().Text = key.ToString();
+        }
+
         public static T Private<T>(object owner, string name)
         {
             return (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);

@@ -103,7 +103,7 @@ namespace Nrd545
                 Assert.Equal(new[] { "000", "1,008,000", "AM", "Wide", "Off" }, list.Items[0].SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text));
                 Ui.Field<NumericUpDown>(window, "Frequency (Hz)").Value = 7050000;
                 Ui.Press(window, "Tune");
-                Ui.Field<NumericUpDown>(memory, "Channel").Value = 5;
+                Ui.Type(Ui.Field<NumericUpDown>(memory, "Channel"), '5');
                 Ui.Press(memory, "Store current settings");
                 Assert.Equal("Channel 5 saved and verified.", Ui.Status(window));
                 list.Items[0].Selected = true;
@@ -230,6 +230,10 @@ namespace Nrd545
                 Ui.Find<Button>(Ui.Editor(window), "Apply").PerformClick();
                 Ui.Pump();
                 Assert.Equal("NRD-545  ·  Demo  U100", Ui.Status(window));
+                // A title wider than the value box leaves the whole Apply button in the popup.
+                Ui.Press(setup, "Sweep interval (0.01 s units)");
+                Control panel = Ui.Editor(window);
+                Assert.True(panel.ClientRectangle.Contains(Ui.Find<Button>(panel, "Apply").Bounds));
                 // Every panel key has its button in the list too.
                 Ui.Press(setup, "NB");
                 Assert.Equal("NB  ·  NB 1", Ui.Status(window));
