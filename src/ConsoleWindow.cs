@@ -344,12 +344,14 @@ namespace Nrd545
             replies.Tick += delegate { if (radio.Awaiting("W")) Run(radio.PollReplies); };
             replies.Start();
             // Jobs are stopped before the port is disposed, so a swept frequency is restored while
-            // the link is still open. The finally still closes the port if the restore throws.
+            // the link is still open. If the restore throws, the window still closes and the
+            // finally closes the port.
             FormClosing += delegate
             {
                 replies.Dispose();
                 timer.Stop();
                 try { StopJobs(); }
+                catch { }
                 finally { try { radio.Dispose(); } catch { } }
             };
             // The popup editor is no child of the window, so it is disposed with it here. Left to
