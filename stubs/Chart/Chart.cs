@@ -155,13 +155,16 @@ namespace System.Windows.Forms.DataVisualization.Charting
             if (max <= min) max = min + 1;
         }
 
-        PointF Pixel(DataPoint point)
+        /// <summary>
+        /// Maps a point to its pixel. The ranges are taken once, not for every point.
+        /// </summary>
+        Func<DataPoint, PointF> Pixel()
         {
             Rectangle area = PlottingArea();
             double xMin, xMax, yMin, yMax;
             RangeX(out xMin, out xMax);
             RangeY(out yMin, out yMax);
-            return new PointF((float)(area.Left + (point.XValue - xMin) * area.Width / (xMax - xMin)), (float)(area.Bottom - (point.YValues[0] - yMin) * area.Height / (yMax - yMin)));
+            return point => new PointF((float)(area.Left + (point.XValue - xMin) * area.Width / (xMax - xMin)), (float)(area.Bottom - (point.YValues[0] - yMin) * area.Height / (yMax - yMin)));
         }
 
         public HitTestResult HitTest(int x, int y)
@@ -169,9 +172,10 @@ namespace System.Windows.Forms.DataVisualization.Charting
             // A point within 4 pixels of a data point hits that point.
             ChartElementType type = ChartElementType.Nothing;
             if (PlottingArea().Contains(x, y)) type = ChartElementType.PlottingArea;
+            Func<DataPoint, PointF> pixel = Pixel();
             foreach (DataPoint point in Points())
             {
-                PointF p = Pixel(point);
+                PointF p = pixel(point);
                 if (Math.Abs(p.X - x) <= 4 && Math.Abs(p.Y - y) <= 4) type = ChartElementType.DataPoint;
             }
             return new HitTestResult { ChartElementType = type };
@@ -204,9 +208,10 @@ namespace System.Windows.Forms.DataVisualization.Charting
             graphics.DrawString(chartArea.AxisY.Title, Font, Brushes.Black, 0, 0);
             graphics.Restore(state);
             graphics.SetClip(area);
+            Func<DataPoint, PointF> pixel = Pixel();
             foreach (Series series in Series)
             {
-                PointF[] line = series.Points.Select(Pixel).ToArray();
+                PointF[] line = series.Points.Select(pixel).ToArray();
                 using (Pen pen = new Pen(series.Color, series.BorderWidth))
                     if (line.Length > 1) graphics.DrawLines(pen, line);
                     else if (line.Length == 1) graphics.DrawEllipse(pen, line[0].X - 2, line[0].Y - 2, 4, 4);
