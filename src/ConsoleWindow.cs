@@ -160,10 +160,10 @@ namespace Nrd545
             markers = new Label();
             meter = new ProgressBar { Maximum = 255, Width = 200 };
             meterReading = new Label { AutoSize = true };
-            hz = Number(100000, 1999999999, 1008000);
+            hz = Number(Radio.MinHz, Radio.MaxHz, 1008000);
             step = Number(1, 1000000, 9000);
-            start = Number(100000, 1999999999, 531000);
-            end = Number(100000, 1999999999, 1602000);
+            start = Number(Radio.MinHz, Radio.MaxHz, 531000);
+            end = Number(Radio.MinHz, Radio.MaxHz, 1602000);
             channel = Number(0, 999, 0);
             memories = new ListView { View = View.Details, FullRowSelect = true, MultiSelect = false, Dock = DockStyle.Fill };
             plot = new Chart { Dock = DockStyle.Fill };
@@ -933,7 +933,7 @@ namespace Nrd545
         void Unit(int multiplier)
         {
             // An empty entry opens a numeric editor instead of tuning.
-            if (digits.Length == 0) { Value("Tune to frequency (Hz)", 100000, radio.Ceiling, (int)Current(), radio.Jst ? 2 : 1, n => Tune(n)); return; }
+            if (digits.Length == 0) { Value("Tune to frequency (Hz)", Radio.MinHz, radio.Ceiling, (int)Current(), radio.Jst ? 2 : 1, n => Tune(n)); return; }
             decimal value;
             // The entry is parsed with the invariant culture and must come out as a whole number
             // of Hz. For example, "1.0005" in MHz gives 1,000,500 Hz, while "1.0000005" is
@@ -975,7 +975,7 @@ namespace Nrd545
             PanelKey key = Key(x, y, size, size, "MAIN TUNING", "Hold the left mouse button and drag around the rim to tune. Click the center to enter a frequency.", () => Unit(1));
             // The int cast holds, because the frequency ceiling set on these controls is at most
             // 1,999,999,999.
-            Rotary(key, 100000, radio.Ceiling, () => (int)Current(), n => Tune(n), () => (int)step.Value, "Hz", true);
+            Rotary(key, Radio.MinHz, radio.Ceiling, () => (int)Current(), n => Tune(n), () => (int)step.Value, "Hz", true);
         }
 
         void Step(int x, int y)
