@@ -130,10 +130,10 @@ namespace Nrd545 {
 		/// 2048/4+1 = 513 bins at 48000/2048 = 23.4375 Hz each, so bin 512 is 12 kHz, the top of
 		/// the scale.
 		/// </summary>
-		public const int Bins = Nrd545.AudioInput.Count / 4 + 1, Rows = 256;
+		public const int Bins = AudioInput.Count / 4 + 1, Rows = 256;
 
 		private readonly Bitmap history = new Bitmap(Bins, Rows, PixelFormat.Format32bppArgb);
-		private readonly double[] real = new double[Nrd545.AudioInput.Count], imag = new double[Nrd545.AudioInput.Count], window = new double[Nrd545.AudioInput.Count];
+		private readonly double[] real = new double[AudioInput.Count], imag = new double[AudioInput.Count], window = new double[AudioInput.Count];
 		private readonly int[] colors = new int[256], row = new int[Bins];
 		private int newest;
 
@@ -223,7 +223,7 @@ namespace Nrd545 {
 			// 256 rows × 2048 samples / 48000 Hz ≈ 10.9 s fill the height, so the 10 s label sits
 			// at about 0.92 of it.
 			for (int seconds = 0; seconds <= 10; seconds += 2)
-				graphics.DrawString(seconds + " s", Font, Brushes.White, 3, 8 + (float)(height * seconds * Nrd545.AudioInput.Rate / (Rows * (double)Nrd545.AudioInput.Count)));
+				graphics.DrawString(seconds + " s", Font, Brushes.White, 3, 8 + (float)(height * seconds * AudioInput.Rate / (Rows * (double)AudioInput.Count)));
 		}
 
 		protected override void Dispose(bool disposing) {

@@ -154,7 +154,7 @@ namespace Nrd545 {
             string value; return settings.TryGetValue(key, out value) ? value : demoDefault;
         }
         public static int NrdBandwidthHz(string reply) {
-            if (reply == null || !System.Text.RegularExpressions.Regex.IsMatch(reply, @"\AW[0-9]{3,4}\z")) return -1;
+            if (reply == null || !Regex.IsMatch(reply, @"\AW[0-9]{3,4}\z")) return -1;
             // Three digits are in 10 Hz steps and four digits are in Hz. For example, "W240" and
             // "W2400" both give 2400.
             int value = int.Parse(reply.Substring(1)) * (reply.Length == 4 ? 10 : 1);
