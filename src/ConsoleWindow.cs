@@ -586,9 +586,7 @@ namespace Nrd545
             if (history != null) { history.Dispose(); history = null; }
             plot.Series[0].Points.Clear();
             plot.ChartAreas[0].AxisX.StripLines.Clear();
-            ref double? first = ref markerHz[0];
-            ref double? second = ref markerHz[1];
-            first = second = null;
+            markerHz[0] = markerHz[1] = null;
             markers.Text = "Click for marker A, right-click for B. Double-click to tune.";
         }
 
@@ -772,8 +770,7 @@ namespace Nrd545
             // after them.
             foreach (PanelKey key in front.KeysOnPanel)
             {
-                PanelKey captured = key;
-                Button settingButton = Action(settingsList, key.Name, () => captured.Press());
+                Button settingButton = Action(settingsList, key.Name, () => key.Press());
                 settingButton.AccessibleDescription = key.Help;
             }
             ExtraSettings();
