@@ -208,9 +208,8 @@ namespace Nrd545 {
             int db = NrdMeterDb(raw); return db <= 0 ? "S" + Math.Max(0, 9 + (int)Math.Round(db / 6.0)) : "S9 +" + db + " dB";
         }
         public int Meter() {
-            // The factor equals 40/255, which scales the simulated reading into the JST range of 0
-            // to 40.
-            if (!Live) { double f = int.Parse(demo.Substring(3, 10)) / 1000.0; return (int)((18 + 170 * Math.Pow(Math.Cos(f / 17.3), 12) + 33 * Math.Pow(Math.Sin(f / 5.2), 4)) * (Jst ? 0.1568627450980392 : 1)); }
+            // The factor 40/255 scales the simulated reading into the JST range of 0 to 40.
+            if (!Live) { double f = int.Parse(demo.Substring(3, 10)) / 1000.0; return (int)((18 + 170 * Math.Pow(Math.Cos(f / 17.3), 12) + 33 * Math.Pow(Math.Sin(f / 5.2), 4)) * (Jst ? 40 / 255.0 : 1)); }
             return ParseMeter(Query("M", "M"));
         }
         public int ParseMeter(string reply) {
