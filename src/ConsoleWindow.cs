@@ -181,8 +181,8 @@ namespace Nrd545
             TabPage frontTab = Tab("Front panel"), tuning = Tab("Tuning"), memory = Tab("Memory");
             TabPage spectrum = Tab("Radio spectrum (COM)");
             TabPage setup = Tab("Settings");
-            TabPage sdr = Tab("Audio input (optional)");
-            sdr.Controls.Add(new AudioWaterfall { Dock = DockStyle.Fill });
+            TabPage audio = Tab("Audio input (optional)");
+            audio.Controls.Add(new AudioWaterfall { Dock = DockStyle.Fill });
             FlowLayoutPanel controls = Row(tuning);
             Labelled(controls, jst ? "Meter  0 - 40" : "S-meter", meter);
             controls.Controls.Add(meterReading);
@@ -738,9 +738,9 @@ namespace Nrd545
         [STAThread]
         public static void Main()
         {
-            CultureInfo invariant = CultureInfo.GetCultureInfo("en-US");
-            Thread.CurrentThread.CurrentCulture = invariant;
-            Thread.CurrentThread.CurrentUICulture = invariant;
+            CultureInfo culture = CultureInfo.GetCultureInfo("en-US");
+            Thread.CurrentThread.CurrentCulture = culture;
+            Thread.CurrentThread.CurrentUICulture = culture;
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             int jst = 0;
