@@ -80,13 +80,13 @@ namespace Nrd545 {
 		private int head;
 
 		internal AudioInput(uint id) {
-			Format format = new Format { tag = 1, channels = 1, rate = (uint)Rate, bytesPerSecond = (uint)(Rate * 2), alignment = 2, bits = 16 };
+			Format format = new Format { tag = 1, channels = 1, rate = Rate, bytesPerSecond = Rate * 2, alignment = 2, bits = 16 };
 			Check(waveInOpen(out handle, id, ref format, IntPtr.Zero, IntPtr.Zero, 0));
 			try {
 				for (int i = 0; i < headers.Length; i++) {
 					buffers[i] = Marshal.AllocHGlobal(Count * 2);
 					headers[i] = Marshal.AllocHGlobal(size);
-					Marshal.StructureToPtr(new Header { data = buffers[i], length = (uint)(Count * 2) }, headers[i], false);
+					Marshal.StructureToPtr(new Header { data = buffers[i], length = Count * 2 }, headers[i], false);
 					Check(waveInPrepareHeader(handle, headers[i], size));
 					prepared[i] = true;
 					Check(waveInAddBuffer(handle, headers[i], size));
